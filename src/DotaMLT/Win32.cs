@@ -120,6 +120,26 @@ namespace DotaMLT
 		public const uint SFILE_SEARCH_CURRENT_ONLY = 0;
 		public const uint SFILE_SEARCH_ALL_OPEN = 1;
 
+		public enum MPQ_INFO_CALL : uint
+		{
+			MPQ_INFO_FILE_COUNT = 5,
+			MPQ_INFO_EXT_FILE_COUNT = 6
+		}
+
+		public enum CreateArchiveFlag : uint
+		{
+			MOAU_OPEN_ALWAYS = MpqApi.MOAU_OPEN_ALWAYS
+		}
+
+		[Flags]
+		public enum MpqFileFlag : uint
+		{
+			MAFA_EXISTS = 0x80000000,
+			MAFA_COMPRESS = 0x00000200,
+			MAFA_ENCRYPT = 0x00010000,
+			MAFA_REPLACE_EXISTING = 0x00000001
+		}
+
 		/// <summary>
 		/// The functions in MpqLib are bound by ordinal (#n), not by name, so each ordinal must
 		/// match the export table of the library that is loaded. A different build of the library

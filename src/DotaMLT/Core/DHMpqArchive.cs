@@ -105,7 +105,7 @@ namespace DotaMLT.Core
 		public bool AddFile(byte[]  srcFileBuffer, uint dwLength, string dstFilename, bool overwrite)
 		{
               bool res;
-              return MpqApi.MpqAddBuffer(hMPQ, srcFileBuffer , dwLength, dstFilename, (uint)(MpqApi.MpqFileFlag.MAFA_EXISTS | MpqApi.MpqFileFlag.MAFA_COMPRESS | MpqApi.MpqFileFlag.MAFA_ENCRYPT | MpqApi.MpqFileFlag.MAFA_REPLACE_EXISTING),
+              return MpqApi.MpqAddBuffer(hMPQ, srcFileBuffer , dwLength, dstFilename, (uint)(MpqApi.MpqFileFlag.MAFA_EXISTS | MpqApi.MpqFileFlag.MAFA_COMPRESS | MpqApi.MpqFileFlag.MAFA_ENCRYPT | (overwrite ? MpqApi.MpqFileFlag.MAFA_REPLACE_EXISTING : 0)),
                   false, 0, out res);
 
           }

@@ -119,8 +119,8 @@ namespace DotaMLT.Core
 
         public static void LoadEditorData()
         {
-            // Unlike the other loaders this does not clear first. EditorDatabase must not already
-            // hold "Data", or Add throws ArgumentException.
+            // Cleared first, like the other loaders, so a reload does not make Add throw.
+            EditorDatabase.Clear();
             var hpcData = DHRC.GetFile(MpqPath.Editor.Data).read_hpc();
             EditorDatabase.Add("Data", hpcData);
         }
