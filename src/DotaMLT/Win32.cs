@@ -9,10 +9,9 @@ namespace DotaMLT
 		public const int WS_THICKFRAME = 262144;	// 0x00040000
 	
 		/// <summary>
-		/// Pack=1 removes padding, so on 64-bit builds the IntPtr fields are not naturally aligned.
-		/// The layout must match whatever native memory it is read from.
+		/// Natural alignment, so the layout matches the native structure on 32- and 64-bit builds.
 		/// </summary>
-		[StructLayout(LayoutKind.Sequential,Pack=1)]
+		[StructLayout(LayoutKind.Sequential)]
 		public struct CREATESTRUCT
 		{
 			public IntPtr lpCreateParams;
@@ -20,13 +19,13 @@ namespace DotaMLT
 			public IntPtr hMenu;
 			public IntPtr hwndParent;
 			/// <summary>
-			/// The short fields are in the order cy, cx, y, x, the reverse of the usual reading
+			/// The int fields are in the order cy, cx, y, x, the reverse of the usual reading
 			/// order, and the marshalled layout follows this declaration order.
 			/// </summary>
-			public short cy;
-			public short cx;
-			public short y;
-			public short x;
+			public int cy;
+			public int cx;
+			public int y;
+			public int x;
 			public int style;
 			public string lpszName;
 			public string lpszClass;

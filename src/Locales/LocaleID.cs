@@ -88,10 +88,7 @@ namespace Locales
         Korean = 0x0412,
         Latvian = 0x0426,
         Lithuanian = 0x0427,
-        /// <summary>
-        /// Same value as Albanian, so the two compare equal.
-        /// </summary>
-        Macedonian_Former_Yugoslav_Republic_of_Macedonia = 0x041C,
+        Macedonian_Former_Yugoslav_Republic_of_Macedonia = 0x042F,
         Norwegian_Bokmal = 0x0414,
         Norwegian_Nynorsk = 0x0814,
         Polish = 0x0415,

@@ -55,8 +55,8 @@ namespace DotaMLT.Core
 			extFileCount /= 512; // 1 bit set->1->2->4->8->16 
 			short bits=0;
 			// Counts how many halvings reach 1, giving the base-2 exponent passed to
-			// MpqCreateArchive. A result of 0 would never reach 1 and this loop would not end.
-			for (;extFileCount!=1; extFileCount>>=1,bits++);
+			// MpqCreateArchive. A result of 0 (a count below 512) gives bits = 0.
+			for (;extFileCount>1; extFileCount>>=1,bits++);
                       // The read-only handle is closed before the archive is reopened through
                       // MpqCreateArchive with MOAU_OPEN_ALWAYS, which writes the new handle into
                       // hMPQ.
@@ -180,7 +180,7 @@ namespace DotaMLT.Core
           internal static bool IsSameValues(byte[] a, params char[] b)
           {
               for (int i = 0; i < b.Length; i++)
-                  if (a[i] != b[i])
+                  if (i >= a.Length || a[i] != b[i])
                       return false;
               return true;
           }

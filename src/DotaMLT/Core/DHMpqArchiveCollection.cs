@@ -103,7 +103,7 @@ namespace DotaMLT.Core
             {
                 if (this[i].Name == Name)
                 {
-                    this.RemoveAt(i);
+                    this.RemoveAt(i--);
                 }
             }
         }
