@@ -121,7 +121,7 @@ namespace DotaMLT
 
 		public enum MPQ_INFO_CALL : uint
 		{
-			MPQ_INFO_FILE_COUNT = 5,
+			MPQ_INFO_FILE_COUNT = MpqApi.MPQ_INFO_FILE_COUNT,
 			MPQ_INFO_EXT_FILE_COUNT = 6
 		}
 
@@ -133,9 +133,9 @@ namespace DotaMLT
 		[Flags]
 		public enum MpqFileFlag : uint
 		{
-			MAFA_EXISTS = 0x80000000,
-			MAFA_COMPRESS = 0x00000200,
-			MAFA_ENCRYPT = 0x00010000,
+			MAFA_EXISTS = MpqApi.MPQ_FILE_EXISTS,
+			MAFA_COMPRESS = MpqApi.MPQ_FILE_COMPRESS_MULTI,
+			MAFA_ENCRYPT = MpqApi.MPQ_FILE_ENCRYPTED,
 			MAFA_REPLACE_EXISTING = 0x00000001
 		}
 
@@ -257,10 +257,9 @@ namespace DotaMLT
 		public static bool CompactMpq(string mpqName)
 		{
 			bool retVal = true;
-			// The value 4 passed as flags is the same value as MOAU_OPEN_EXISTING, so this opens
-			// an existing archive for update and is not expected to create one. A maximum file
-			// count of zero is passed through to the library unchanged.
-			IntPtr hMPQ = MpqOpenArchiveForUpdate(mpqName, 4, (uint)0);
+			// MOAU_OPEN_EXISTING opens an existing archive for update and does not create one. A
+			// maximum file count of zero is passed through to the library unchanged.
+			IntPtr hMPQ = MpqOpenArchiveForUpdate(mpqName, MOAU_OPEN_EXISTING, 0);
 			if(hMPQ!=IntPtr.Zero)
 			{
 				// The &= keeps a failure result. Compacting does not stop the archive from being
