@@ -16,13 +16,11 @@ namespace DotaMLT.Core
 		IntPtr hMPQ = IntPtr.Zero;
               public DHMpqArchive(String mpqname)
 		{
-				hMPQ = new IntPtr();
                       MpqApi.MpqOpenArchive( mpqname, 0, 0, ref this.hMPQ, true );
 			name = mpqname;
 		}
               public DHMpqArchive(String mpqname, bool forUpdate)
 		{
-				hMPQ = new IntPtr();
 			if (forUpdate)
 			{
 				OpenForUpdate( mpqname, ref this.hMPQ);
@@ -36,7 +34,6 @@ namespace DotaMLT.Core
 
               public DHMpqArchive(string mpqname, uint priority)
 		{
-				hMPQ = new IntPtr();
                       MpqApi.MpqOpenArchive( mpqname, priority, 0, ref this.hMPQ, true );
 			name = mpqname;
 			this.priority = priority;
@@ -113,24 +110,13 @@ namespace DotaMLT.Core
 		{
 			byte[] buf = file.GetBuffer();
 			bool res;
-              bool ret = MpqApi.MpqAddBuffer(hMPQ, buf , (uint)buf.Length, file.Name, (uint)(MpqApi.MpqFileFlag.MAFA_EXISTS | MpqApi.MpqFileFlag.MAFA_COMPRESS | MpqApi.MpqFileFlag.MAFA_ENCRYPT),
+              return MpqApi.MpqAddBuffer(hMPQ, buf , (uint)buf.Length, file.Name, (uint)(MpqApi.MpqFileFlag.MAFA_EXISTS | MpqApi.MpqFileFlag.MAFA_COMPRESS | MpqApi.MpqFileFlag.MAFA_ENCRYPT),
                   false, 0, out res );
-              if ( !ret )
-			{
-				int le=Marshal.GetLastWin32Error();
-			}
-			return ret;
 		}
 
 		public bool AddFile(string srcFile, string dstFile)
 		{
-              bool ret = MpqApi.MpqAddFile(hMPQ, srcFile, dstFile, (uint)(MpqApi.MpqFileFlag.MAFA_EXISTS | MpqApi.MpqFileFlag.MAFA_COMPRESS | MpqApi.MpqFileFlag.MAFA_ENCRYPT), IntPtr.Zero);
-
-			if (!ret)
-			{
-				int le=Marshal.GetLastWin32Error();
-			}
-			return ret;
+              return MpqApi.MpqAddFile(hMPQ, srcFile, dstFile, (uint)(MpqApi.MpqFileFlag.MAFA_EXISTS | MpqApi.MpqFileFlag.MAFA_COMPRESS | MpqApi.MpqFileFlag.MAFA_ENCRYPT), IntPtr.Zero);
 		}
 
 		public DHMpqFile OpenFile(string name)
