@@ -165,11 +165,9 @@ namespace DotaMLT.Core.Resources
             List<DHMpqFile> listFiles = GetFiles(filename);
 
             hpcResult = new HabPropertiesCollection();
-            HabPropertiesCollection hpcFile;
             foreach (var file in listFiles)
             {
-                hpcFile = file.read_hpc();
-                hpcResult.Merge(hpcFile);
+                hpcResult.Merge(file.read_hpc());
             }
 
             dhMergedFiles.Add(filename, hpcResult);

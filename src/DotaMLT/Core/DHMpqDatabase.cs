@@ -351,7 +351,7 @@ namespace DotaMLT.Core
                         }
                     case 4:
                         {
-                            return (*(text + 3)) | ((int)*(text + 2) << 8) | ((int)*(text + 1) << 0x10) | ((int)*(text + 0) << 0x18);
+                            return (*(text + 3)) | (*(text + 2) << 8) | (*(text + 1) << 0x10) | (*(text + 0) << 0x18);
                         }
                     default:
                         {
